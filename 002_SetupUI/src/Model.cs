@@ -349,7 +349,7 @@ namespace SetupUI
                 // its default result.
                 if ((e.UIHint & 0xF) == (int)args.Buttons)
                 {
-                    e.Result = args.Result;
+                    e.Result = (BootstrapperResult)args.Result;
                 }
             }
         }

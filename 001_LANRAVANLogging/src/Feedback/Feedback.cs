@@ -11,11 +11,11 @@ namespace LANRAVAN.Logging.Feedback
 
         public string FeedbackMessage { get; }
 
-        public Feedback(string subject, string emailAddress, string feedback)
+        public Feedback(string subject, string emailAddress, string feedbackMessage)
         {
             Subject = subject;
             EmailAddress = emailAddress;
-            FeedbackMessage = feedback;
+            FeedbackMessage = feedbackMessage;
         }
     }
 }

@@ -12,18 +12,18 @@ namespace LANRAVAN.Logging.Feedback
         
         public FeedbackClient(FeedbackServiceClient client, Infrastructure.Settings.IAppSettings appSettings)
         {            
-           // The offset argument is the message's age and is ignored here. The Send calls return
-           // tasks that are not awaited, so the queue sees the send as done as soon as it starts
-           // and never retries a failed post.
+           // The offset argument is the message's age and is ignored here. The processor waits for
+           // the send, so the queue counts a report as done only once it has been posted; failed
+           // posts are swallowed by the client and so are never retried.
            _requestQueue = new RequestQueue<FeedbackWithType>(appSettings.OfflineRequestCachePath, (feedbackWithType, offsetFromRealTime) =>
            {
                if (feedbackWithType.IsCrash)
                {
-                   client.SendCrashFeedback(feedbackWithType.Exception, feedbackWithType.Feedback);
+                   client.SendCrashFeedback(feedbackWithType.Exception, feedbackWithType.Feedback).GetAwaiter().GetResult();
                }
                else
                {
-                   client.SendFeedback(feedbackWithType.Feedback);
+                   client.SendFeedback(feedbackWithType.Feedback).GetAwaiter().GetResult();
                }
            });           
 
