@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -33,7 +32,7 @@ namespace LoggingTests
         public void FeedbackIsPostedWithItsFields()
         {
             var url = FreeUrl();
-            using (new FeedbackListener(url, body => _received.Add(JObject.Parse(body))))
+            using (Listen(url))
             {
                 var service = Build(url).Resolve<FeedbackService>();
                 service.SendFeedback(new Feedback("Subject", "user@example.com", "Message"));
@@ -55,7 +54,7 @@ namespace LoggingTests
         public void CrashReportWithoutFeedbackHasPlaceholdersHostAndException()
         {
             var url = FreeUrl();
-            using (new FeedbackListener(url, body => _received.Add(JObject.Parse(body))))
+            using (Listen(url))
             {
                 var service = Build(url).Resolve<FeedbackService>();
                 var exception = new InvalidOperationException("Boom");
@@ -75,7 +74,7 @@ namespace LoggingTests
         public async System.Threading.Tasks.Task HandledExceptionReportCarriesTheInnerException()
         {
             var url = FreeUrl();
-            using (new FeedbackListener(url, body => _received.Add(JObject.Parse(body))))
+            using (Listen(url))
             {
                 var inner = new ArgumentException("Inner");
                 await Build(url).Resolve<FeedbackServiceClient>().SendHandledExceptionData(new Exception("Outer", inner), "Description");
@@ -103,7 +102,7 @@ namespace LoggingTests
             var file = Assert.Single(Directory.GetFiles(_offlinePath, "*.ofl1"));
 
             var url = FreeUrl();
-            using (new FeedbackListener(url, body => _received.Add(JObject.Parse(body))))
+            using (Listen(url))
             {
                 Build(url).Resolve<FeedbackService>();
 
@@ -137,6 +136,11 @@ namespace LoggingTests
             queue.Post("new");
             Assert.True(processed.TryTake(out var first, 5000));
             Assert.Equal("new", first);
+        }
+
+        private FeedbackListener Listen(string url)
+        {
+            return new FeedbackListener(url, body => _received.Add(JObject.Parse(body)));
         }
 
         private JObject Single()
