@@ -35,7 +35,14 @@ namespace LoggingExample
                 catch (Exception exception)
                 {
                     service.SendCrashFeedback(exception, feedback);
-                    client.SendHandledExceptionData(new Exception("Example wrapper", exception), feedback.Subject).GetAwaiter().GetResult();
+                    try
+                    {
+                        client.SendHandledExceptionData(new Exception("Example wrapper", exception), feedback.Subject).GetAwaiter().GetResult();
+                    }
+                    catch (Exception sendError)
+                    {
+                        Console.WriteLine($"Handled-exception report not sent: {sendError.Message}");
+                    }
                 }
 
                 service.Wait(5000);

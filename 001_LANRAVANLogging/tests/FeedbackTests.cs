@@ -118,6 +118,21 @@ namespace LoggingTests
         }
 
         [Fact]
+        public void ReportThatTheEndpointRefusesIsSavedOnDispose()
+        {
+            var url = FreeUrl();
+            using (new FeedbackListener(url, body => { _received.Add(JObject.Parse(body)); throw new InvalidOperationException("Refused"); }))
+            {
+                var service = Build(url).Resolve<FeedbackService>();
+                service.SendFeedback(new Feedback("Refused", null, "Kept"));
+                Single();
+                service.DisposeClient();
+            }
+
+            Assert.Single(Directory.GetFiles(_offlinePath, "*.ofl1"));
+        }
+
+        [Fact]
         public void OfflineFileOlderThanSevenDaysIsDeletedWithoutReplay()
         {
             var saved = new RequestQueue<string>(_offlinePath, (payload, age) => { });

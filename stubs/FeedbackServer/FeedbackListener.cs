@@ -1,6 +1,6 @@
 // Stand-in for the product's feedback endpoint, which can't be had here: an HttpListener on a
-// loopback URL that hands each posted body to a callback and answers 200. The console program in
-// this folder and the library's tests both run it.
+// loopback URL that hands each posted body to a callback and answers 200, or 500 when the callback
+// throws. The console program in this folder and the library's tests both run it.
 using System;
 using System.IO;
 using System.Net;
@@ -36,12 +36,19 @@ namespace FeedbackServer
                     return;
                 }
 
+                context.Response.StatusCode = 200;
                 using (var reader = new StreamReader(context.Request.InputStream, context.Request.ContentEncoding))
                 {
-                    _onBody(await reader.ReadToEndAsync());
+                    try
+                    {
+                        _onBody(await reader.ReadToEndAsync());
+                    }
+                    catch (Exception)
+                    {
+                        context.Response.StatusCode = 500;
+                    }
                 }
 
-                context.Response.StatusCode = 200;
                 context.Response.Close();
             }
         }

@@ -13,8 +13,8 @@ namespace LANRAVAN.Logging.Feedback
         public FeedbackClient(FeedbackServiceClient client, Infrastructure.Settings.IAppSettings appSettings)
         {            
            // The offset argument is the message's age and is ignored here. The processor waits for
-           // the send, so the queue counts a report as done only once it has been posted; failed
-           // posts are swallowed by the client and so are never retried.
+           // the send, so the queue counts a report as done only once it has been posted; a failed
+           // post throws, so the queue retries it and Shutdown saves it.
            _requestQueue = new RequestQueue<FeedbackWithType>(appSettings.OfflineRequestCachePath, (feedbackWithType, offsetFromRealTime) =>
            {
                if (feedbackWithType.IsCrash)

@@ -25,8 +25,8 @@ namespace LANRAVAN.Logging.Feedback
         }
         
         /// <summary>
-        /// Any exception from building the payload is swallowed, so a null feedback argument fails
-        /// silently.
+        /// A null feedback argument fails silently while the payload is built; a failed send
+        /// reaches the caller.
         /// </summary>
         public async Task SendFeedback(Feedback feedback)
         {
@@ -34,7 +34,7 @@ namespace LANRAVAN.Logging.Feedback
             {                
                 await SendData(GetFeedbackData(feedback));
             }
-            catch (Exception)
+            catch (NullReferenceException)
             {
                 // ignored in case no action needed
             }
@@ -63,24 +63,17 @@ namespace LANRAVAN.Logging.Feedback
         }
 
         /// <summary>
-        /// Every network or serialization failure is swallowed and the status code is not checked,
-        /// so callers cannot tell whether delivery succeeded.
+        /// A network failure or an error status throws, so callers can tell whether delivery
+        /// succeeded.
         /// </summary>
         private async Task SendData(Dictionary<string, object> data)
         {
-            try
+            // A new HttpClient per call keeps the code simple but opens a fresh connection
+            // each time.
+            using (var client = new HttpClient())
             {
-                // A new HttpClient per call keeps the code simple but opens a fresh connection
-                // each time.
-                using (var client = new HttpClient())
-                {
-                    var response = await client.PostAsJsonAsync(_feedbackUrl, data);
-                    var responseCode = response.StatusCode;
-                }
-            }
-            catch (Exception)
-            {
-                // ignored in case no action needed
+                var response = await client.PostAsJsonAsync(_feedbackUrl, data);
+                response.EnsureSuccessStatusCode();
             }
         }
 

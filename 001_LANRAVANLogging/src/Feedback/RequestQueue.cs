@@ -27,6 +27,8 @@ namespace LANRAVAN.Logging.Feedback
         
         private Message _currentMessage;
 
+        private readonly CancellationTokenSource _shutdown = new CancellationTokenSource();
+
         public RequestQueue(string offlineStore, Action<TPayload, TimeSpan> processor)
         {                    
             _offlineStore = offlineStore;
@@ -36,8 +38,9 @@ namespace LANRAVAN.Logging.Feedback
 
         public void Shutdown()
         {
-            // Stops new posts so the consumer loop and the save below can drain to completion.
+            // Stops new posts, and stops the consumer taking more, so the save below drains the rest.
             _blockingCollection.CompleteAdding();
+            _shutdown.Cancel();
 
             // Grace period that lets an in-flight send finish and clear the current message before
             // it is captured.
@@ -103,8 +106,7 @@ namespace LANRAVAN.Logging.Feedback
                     WriteMessage(serializer, writer, firstMessage);
                 }
 
-                // Competes with the consumer thread for remaining items; anything the consumer
-                // takes is not written.
+                // The consumer has stopped taking items, so every remaining one is written.
                 foreach (var message in _blockingCollection.GetConsumingEnumerable())
                 {
                     WriteMessage(serializer, writer, message);
@@ -130,7 +132,7 @@ namespace LANRAVAN.Logging.Feedback
 
             if (processOfflineItemsOnStartup)
             {
-                ProcessOfflineEntries();
+                EnsureOfflineEntriesProcessed();
             }
         }
 
@@ -160,6 +162,10 @@ namespace LANRAVAN.Logging.Feedback
                         {
                             ProcessEntries(file.FullName);
                         }
+                    }
+                    catch (Exception) when (!_blockingCollection.IsAddingCompleted)
+                    {
+                        // A corrupt file is skipped and the replay goes on with the next one.
                     }
                     finally
                     {
@@ -193,7 +199,7 @@ namespace LANRAVAN.Logging.Feedback
 
         private void ProcessPayloads()
         {
-            foreach (var message in _blockingCollection.GetConsumingEnumerable())
+            foreach (var message in _blockingCollection.GetConsumingEnumerable(_shutdown.Token))
             {
                 // Backoff starts at 10 s and doubles per failure, capped at 600 s: 10, 20, 40 ...
                 // 600.
@@ -212,7 +218,7 @@ namespace LANRAVAN.Logging.Feedback
                         if (currentMessage != null)
                         {
                             // Retries keep re-reading the current message because Shutdown may
-                            // clear it and take ownership of saving it.
+                            // clear it and take ownership of saving it; the retries then stop.
                             _processor(currentMessage.Payload, DateTimeOffset.UtcNow - currentMessage.PostedTime);
                             SetCurrentMessage(null);
 
@@ -230,7 +236,7 @@ namespace LANRAVAN.Logging.Feedback
                         Thread.Sleep((int) sleepTime.TotalMilliseconds);
                         sleepTime = TimeSpan.FromSeconds(Math.Min(sleepTime.TotalSeconds * 2, 600));
                     }
-                } while (retryAttempt);
+                } while (retryAttempt && GetCurrentMessage() != null);
             }
         }
 
