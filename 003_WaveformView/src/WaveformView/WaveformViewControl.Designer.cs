@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Drawing;
 using System.Windows.Forms;
 using Microsoft.VisualC;
-using System.Runtime.InteropServices;
 
 namespace WaveformView
 {
@@ -22,7 +21,7 @@ namespace WaveformView
         public unsafe WaveformViewControl()
         {
 
-            bool __uninitialized = false;
+            bool initialized = false;
             try
             {
 
@@ -30,14 +29,14 @@ namespace WaveformView
 
                 m_bValidKey = false;
                 InitializeComponent();
-                renderer = Module1.CreateWaveformRenderer();
+                renderer = NativeModule.CreateWaveformRenderer();
 
 
-                __uninitialized = true;
+                initialized = true;
             }
             finally
             {
-                if (!__uninitialized)
+                if (!initialized)
                     base.Dispose(true);
             }
         }
@@ -81,8 +80,7 @@ namespace WaveformView
 
         private void WaveformViewControl_Paint(object sender, PaintEventArgs e)
         {
-            Graphics g = null;
-            g = e.Graphics;
+            Graphics g = e.Graphics;
             if (bitmap == null)
                 this.UpdateRenderer();
             if (bitmap == null)
@@ -90,7 +88,7 @@ namespace WaveformView
 
             g.DrawImageUnscaled(bitmap, 0, 0);
         }
-        private unsafe void timer_Tick(object sender, EventArgs e)
+        private void timer_Tick(object sender, EventArgs e)
         {
             this.UpdateRenderer();
             this.Update();
@@ -101,7 +99,7 @@ namespace WaveformView
         }
 
         #region Dispose Code
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {

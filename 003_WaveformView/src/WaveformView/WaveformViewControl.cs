@@ -37,7 +37,7 @@ namespace WaveformView
         {
             if (renderer != null)
             {
-                Module1.DestroyWaveformRenderer(renderer);
+                NativeModule.DestroyWaveformRenderer(renderer);
                 renderer = null;
             }
 

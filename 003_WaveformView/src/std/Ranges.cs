@@ -19,7 +19,7 @@ namespace std
         [SpecialName]
         public static unsafe void CopyRange(BlockRange* b, BlockRange* e)
         {
-            Module1.azi(b, e);
+            NativeModule.CopyBlockRange(b, e);
         }
     }
     [MiscellaneousBits(64)]
@@ -34,7 +34,7 @@ namespace std
         [SpecialName]
         public static unsafe void ReleaseRange(QueueRange* b, QueueRange* e)
         {
-            Module1.bsy(b, e);
+            NativeModule.ReleaseQueueRange(b, e);
         }
     }
 }

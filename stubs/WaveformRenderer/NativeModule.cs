@@ -3,7 +3,7 @@
 using System.Runtime.InteropServices;
 using std;
 
-internal static unsafe class Module1
+internal static unsafe class NativeModule
 {
     public static CWaveformRenderer* CreateWaveformRenderer()
     {
@@ -20,14 +20,14 @@ internal static unsafe class Module1
     /// <summary>
     /// The std ranges carry no data in this assembly, so there is nothing to copy.
     /// </summary>
-    public static void azi(BlockRange* b, BlockRange* e)
+    public static void CopyBlockRange(BlockRange* b, BlockRange* e)
     {
     }
 
     /// <summary>
     /// The std ranges carry no data in this assembly, so there is nothing to release.
     /// </summary>
-    public static void bsy(QueueRange* b, QueueRange* e)
+    public static void ReleaseQueueRange(QueueRange* b, QueueRange* e)
     {
     }
 }
