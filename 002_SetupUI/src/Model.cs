@@ -222,7 +222,7 @@ namespace SetupUI
             _bootstrapper.DetectRelatedBundle += HandleDetectRelatedBundle;
             _bootstrapper.DetectComplete += HandleDetectComplete;
             _bootstrapper.PlanComplete += HandlePlanComplete;
-            _bootstrapper.Progress += HandleProgress; _bootstrapper.CacheAcquireProgress += HandleCacheAquireProgress;
+            _bootstrapper.Progress += HandleProgress; _bootstrapper.CacheAcquireProgress += HandleCacheAcquireProgress;
             _bootstrapper.ExecuteProgress += HandleExecuteProgress;
             _bootstrapper.Error += HandleError;
             _bootstrapper.ApplyComplete += HandleApplyComplete;
@@ -427,7 +427,7 @@ namespace SetupUI
             }
         }
 
-        void HandleCacheAquireProgress(object sender, CacheAcquireProgressEventArgs e)
+        void HandleCacheAcquireProgress(object sender, CacheAcquireProgressEventArgs e)
         {
             lock (_gate)
             {

@@ -180,7 +180,7 @@ namespace LANRAVAN.Logging.Feedback
         private void ProcessEntries(string file)
         {
             using (var stream = new FileStream(file, FileMode.Open, FileAccess.Read))
-            using (var deflate = new DeflateStream(stream, System.IO.Compression.CompressionMode.Decompress))
+            using (var deflate = new DeflateStream(stream, CompressionMode.Decompress))
             using (var reader = new StreamReader(deflate))
             {
                 while (!reader.EndOfStream)
